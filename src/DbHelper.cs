@@ -19,7 +19,7 @@ namespace CorePlus.Sql {
     /// databases via an instance of <see cref="System.Data.IDbConnection"/>
     /// and its derivatives.
     /// </summary>
-    [CLSCompliant(true), DebuggerDisplay("{Debug()}")]
+    [CLSCompliant(true), DebuggerDisplay("{_devDebug()}")]
     public abstract class DbHelper :
         IDisposable {
 
@@ -62,15 +62,15 @@ namespace CorePlus.Sql {
         /// user session ID, e.g. "Session=MSSQLSYSTEMRESOURCE;" for Oracle
         /// access.
         /// </param>
-        /// <param name="connTimeout">
-        /// Number of seconds to wait between operating - if not specified,
-        /// whatever number is asserted in the connection string or the
-        /// provider's default is used.
-        /// </param>
         /// <param name="openTimeout">
         /// Number of seconds to wait for a connection to open - if not
         /// specified, whatever number is asserted in the connection string or
         /// the provider's default is used.
+        /// </param>
+        /// <param name="connTimeout">
+        /// Number of seconds to wait between operating - if not specified,
+        /// whatever number is asserted in the connection string or the
+        /// provider's default is used.
         /// </param>
         /// <returns>
         /// A connection string appropriate to the database technology, host,
@@ -78,7 +78,7 @@ namespace CorePlus.Sql {
         /// </returns>
         protected abstract string CreateConnectionString(
             string dataSource, string userName, string password,
-            string database, int connTimeout, int openTimeout);
+            string database, int openTimeout, int connTimeout);
 
         #endregion
 
@@ -231,8 +231,8 @@ namespace CorePlus.Sql {
             #endregion
             
             ConnectionString = CreateConnectionString(
-                dataSource, userName, password, database, connTimeout,
-                openTimeout);
+                dataSource, userName, password, database, openTimeout,
+                connTimeout);
         }
 
         /// <summary>
@@ -507,7 +507,7 @@ namespace CorePlus.Sql {
         /// </returns>
         public IDbDataParameter AddParameter<T>(string name, T? value)
             where T : struct =>
-            value == null ? AddParameter<string>(name, null)
+            value == null ? AddParameter(name, (object)null)
                           : AddParameter((string)name, value.Value);
 
         #endregion
@@ -1317,8 +1317,9 @@ namespace CorePlus.Sql {
         /// </summary>
         public void Dispose() {
             if (DataReader != null) DataReader.Dispose();
+            IDbConnection connection = Connection;
             Command.Dispose();
-            Connection.Dispose();
+            connection.Dispose();
         }
         #endregion
 
@@ -1645,14 +1646,14 @@ namespace CorePlus.Sql {
         public static IDataReader ExecuteReader(IDbConnection connection,
             string commandText, CommandType commandType,
             params IDataParameter[] parameter) {
-            using (IDbCommand cmd = connection.CreateCommand())
-            {
-                PrepareCommand(connection, cmd, commandType,
-                    commandText, parameter);
+            // The command is left undisposed: some providers (ODBC) close
+            // the connection of a CloseConnection reader through it.
+            IDbCommand cmd = connection.CreateCommand();
 
-                return cmd.ExecuteReader(CommandBehavior.CloseConnection);
-            }
+            PrepareCommand(connection, cmd, commandType,
+                commandText, parameter);
 
+            return cmd.ExecuteReader(CommandBehavior.CloseConnection);
         }
 
         /// <summary>

@@ -130,7 +130,7 @@ namespace CorePlus.Sql
         protected virtual string CreateConnectionString(string driver, string dataSource, string userName, string password, string database, int openTimeOut, int connTimeOut)
         {
             // Starting from the current ConnectionString keeps any keys already set on it. Only
-            // Driver, the optional timeouts and Dsn are replaced.
+            // Driver, the optional timeouts and Database are replaced.
             OdbcConnectionStringBuilder cb = new OdbcConnectionStringBuilder(this.ConnectionString)
             {
                 Driver = driver
@@ -145,10 +145,10 @@ namespace CorePlus.Sql
             {
                 cb.Add("Connection Lifetime", connTimeOut);
             }
-            // Dsn is always the absolute path of database, resolved against the process's current
-            // directory, for example "data\a.dbf" run from C:\app gives C:\app\data\a.dbf. A null
-            // database makes Path.GetFullPath throw.
-            cb.Dsn = Path.GetFullPath(database);
+            // Database is always the absolute path of database, resolved against the process's
+            // current directory, for example "data\a.dbf" run from C:\app gives C:\app\data\a.dbf.
+            // A null database makes Path.GetFullPath throw.
+            cb["Database"] = Path.GetFullPath(database);
             return cb.ConnectionString;
         }
         public override IDbDataParameter AddParameter<T>(string name, T value)
@@ -318,14 +318,12 @@ namespace CorePlus.Sql
         public static OdbcDataReader ExecuteReader(string commandText, CommandType commandType, params OdbcParameter[] parameter)
         {
             OdbcConnection connection = new OdbcConnection(DbHelper.DefaultConnectionString);
-            using (OdbcCommand command = connection.CreateCommand())
-            {
-                DbHelper.PrepareCommand(connection, command, commandType, commandText, parameter);
-                // With CloseConnection, disposing the returned reader also closes the connection.
-                // The using block disposes only the command, so the reader stays readable, and the
-                // caller must dispose it or the connection stays open.
-                return command.ExecuteReader(CommandBehavior.CloseConnection);
-            }
+            OdbcCommand command = connection.CreateCommand();
+            DbHelper.PrepareCommand(connection, command, commandType, commandText, parameter);
+            // With CloseConnection, disposing the returned reader also closes the connection,
+            // through the command, which is therefore left undisposed. The caller must dispose
+            // the reader or the connection stays open.
+            return command.ExecuteReader(CommandBehavior.CloseConnection);
         }
         public override DbDataAdapter CreateAdapter()
         {

@@ -443,7 +443,7 @@ namespace CorePlus.Sql
         {
             // The connection is disposed on return, after the DataSet has been filled.
             using (var connection = new OleDbConnection(DefaultConnectionString))
-                return ExecuteDataSet(connection, commandType, commandText, tables);
+                return ExecuteDataSet(connection, commandText, commandType, tables);
         }
 
         /// <summary>

@@ -420,7 +420,7 @@ namespace CorePlus.Sql
             // The connection is disposed when the call returns, so the DataSet that comes back is
             // fully filled and detached from the connection.
             using (var connection = new SqlConnection(DefaultConnectionString))
-                return ExecuteDataSet(connection, commandType, commandText, tables);
+                return ExecuteDataSet(connection, commandText, commandType, tables);
         }
 
         /// <summary>
