@@ -88,6 +88,8 @@ namespace CorePlus.Sql.Tests {
             }
             Assert.Throws<ArgumentException>(() =>
                 new SqlHelper(db));
+            db.ChangeDatabase("main");
+            Assert.Equal(2, db.ExecuteCount("Fruit", null));
             db.Close();
             Assert.True(db.IsClosed);
         }
