@@ -253,9 +253,6 @@ namespace System.Data.OleDb {
 
         #region Fields
 
-        private static readonly Regex _top = new Regex(
-            @"\bSELECT\s+TOP\s+(\d+)\s+", RegexOptions.IgnoreCase);
-
         private static readonly Regex _deleteAll = new Regex(
             @"^\s*DELETE\s+\*\s+FROM\b", RegexOptions.IgnoreCase);
 
@@ -396,33 +393,9 @@ namespace System.Data.OleDb {
                 text.Append(_commandText, i, end - i + 1);
                 i = end;
             }
-            command.CommandText = _limits(_deleteAll.Replace(text.ToString(),
+            command.CommandText = Stubs.SelectTop.ToLimit(_deleteAll.Replace(text.ToString(),
                 "DELETE FROM"));
             return command;
-        }
-
-        /// <summary>
-        /// Turns each SELECT TOP n into a LIMIT n at the end of its query,
-        /// the innermost first.
-        /// </summary>
-        private static string _limits(string text) {
-            for (Match m = _top.Match(text); m.Success; m = _top.Match(text)) {
-                MatchCollection all = _top.Matches(text);
-                m = all[all.Count - 1];
-                int depth = 0, end = m.Index + m.Length;
-                for (; end < text.Length; end++) {
-                    char c = text[end];
-                    if (c == '\'' || c == '"' || c == '[') {
-                        int close = text.IndexOf(c == '[' ? ']' : c, end + 1);
-                        end = close < 0 ? text.Length - 1 : close;
-                    } else if (c == '(') depth++;
-                    else if (c == ')' && depth-- == 0 || c == ';') break;
-                }
-                text = text.Substring(0, m.Index) + "SELECT " +
-                    text.Substring(m.Index + m.Length, end - m.Index - m.Length) +
-                    " LIMIT " + m.Groups[1].Value + text.Substring(end);
-            }
-            return text;
         }
 
         #endregion
