@@ -13,14 +13,6 @@ namespace System.Data.OleDb {
     /// The OLE DB types of parameters that the callers name.
     /// </summary>
     public enum OleDbType {
-        /// <summary>A whole number of 32 bits.</summary>
-        Integer = 3,
-        /// <summary>A floating-point number of 64 bits.</summary>
-        Double = 5,
-        /// <summary>A date, as an OLE Automation date.</summary>
-        Date = 7,
-        /// <summary>A Boolean value.</summary>
-        Boolean = 11,
         /// <summary>A stream of bytes.</summary>
         Binary = 128,
         /// <summary>A string of Unicode characters.</summary>

@@ -304,10 +304,9 @@ namespace Stubs.SqlServer {
                 case "bit": column.Kind = Kind.Bit; column.Size = 1; break;
                 case "float": case "double": column.Kind = Kind.Float; column.Size = 8; break;
                 case "real": column.Kind = Kind.Float; column.Size = 4; break;
-                case "decimal": case "numeric": case "money":
+                case "decimal": case "numeric":
                     column.Kind = Kind.Decimal;
-                    column.Scale = (byte)(type == "money" ? 4 :
-                        int.TryParse(m.Groups[3].Value, out int s) ? s : 0);
+                    column.Scale = (byte)(int.TryParse(m.Groups[3].Value, out int s) ? s : 0);
                     break;
                 case "datetime": case "smalldatetime": case "date":
                     column.Kind = Kind.DateTime; break;

@@ -472,14 +472,13 @@ namespace Stubs.SqlServer {
             int length = 0;
             byte scale = 0;
             switch (type) {
-                case 0x26: case 0x68: case 0x6D: case 0x6F: case 0x6E: case 0x24:
+                case 0x26: case 0x68: case 0x6D: case 0x6F: case 0x24:
                     length = r.ReadByte(); break;
-                case 0x29: case 0x2A: case 0x2B: scale = r.ReadByte(); break;
+                case 0x2A: scale = r.ReadByte(); break;
                 case 0x6A: case 0x6C: length = r.ReadByte(); r.ReadByte(); scale = r.ReadByte(); break;
                 case 0xE7: case 0xEF: case 0xA7: case 0xAF:
                     length = r.ReadUInt16(); r.ReadBytes(5); break;
                 case 0xA5: case 0xAD: length = r.ReadUInt16(); break;
-                case 0x28: break;
                 default: throw new SqlError(8009, "Unsupported parameter type 0x" + type.ToString("X2") + ".");
             }
             byte[] data;
@@ -504,24 +503,15 @@ namespace Stubs.SqlServer {
                 case 0x6A: case 0x6C:
                     var magnitude = (decimal)new BigInteger(data.AsSpan(1), true);
                     return (data[0] == 0 ? -magnitude : magnitude) / (decimal)Math.Pow(10, scale);
-                case 0x6E:
-                    long money = data.Length == 4 ? BitConverter.ToInt32(data)
-                        : (long)BitConverter.ToInt32(data) << 32 | BitConverter.ToUInt32(data, 4);
-                    return money / 10000m;
                 case 0x6F:
-                    if (data.Length == 4)
-                        return new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(data))
-                            .AddMinutes(BitConverter.ToUInt16(data, 2));
                     return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(data))
                         .AddTicks((long)Math.Round(BitConverter.ToUInt32(data, 4) *
                             (double)TimeSpan.TicksPerSecond / 300));
                 case 0x24: return new Guid(data);
-                case 0x28: return new DateTime(_int(data, 0, 3) * TimeSpan.TicksPerDay);
-                case 0x29: case 0x2A: case 0x2B:
+                case 0x2A:
                     int timeBytes = scale <= 2 ? 3 : scale <= 4 ? 4 : 5;
-                    long ticks = _int(data, 0, timeBytes) * (long)Math.Pow(10, 7 - scale);
-                    return type == 0x29 ? (object)new TimeSpan(ticks) :
-                        new DateTime(_int(data, timeBytes, 3) * TimeSpan.TicksPerDay + ticks);
+                    return new DateTime(_int(data, timeBytes, 3) * TimeSpan.TicksPerDay +
+                        _int(data, 0, timeBytes) * (long)Math.Pow(10, 7 - scale));
                 case 0xE7: case 0xEF: return Encoding.Unicode.GetString(data);
                 case 0xA7: case 0xAF: return Encoding.Latin1.GetString(data);
                 default: return data;

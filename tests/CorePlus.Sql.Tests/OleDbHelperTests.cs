@@ -33,7 +33,10 @@ namespace CorePlus.Sql.Tests {
             return db;
         }
 
-        public void Dispose() => File.Delete(_file);
+        public void Dispose() {
+            File.Delete(_file);
+            File.Delete(_file + ".2");
+        }
 
         [Fact]
         public void ConnectionStringsFollowTheExtension() {
@@ -83,6 +86,9 @@ namespace CorePlus.Sql.Tests {
                 Assert.Equal((int)DayOfWeek.Monday, shared.GetValue<int>("Day"));
                 Assert.False(shared.Read());
                 Assert.Equal(3, db.ExecuteCount("Orders", "Paid = 1 OR Item = 'jam'"));
+                db.ChangeDatabase(_file + ".2");
+                db.ExecuteNonQuery("CREATE TABLE Other(A INTEGER)");
+                Assert.True(File.Exists(_file + ".2"));
             }
         }
 
@@ -116,7 +122,7 @@ namespace CorePlus.Sql.Tests {
         public void GeneratedSqlRuns() {
             DbHelper db = Shop();
             db.CreateInsertCommand("Orders", "Item, [Paid], Day");
-            db.AddParameter("Item", "rye");
+            ((OleDbHelper)db).AddParameter("Item", "rye", OleDbType.VarWChar, 10);
             db.AddParameter("Paid", true);
             db.AddParameter("Day", 4);
             Assert.Equal(1, db.ExecuteNonQuery());
