@@ -1,6 +1,6 @@
 // Stand-in for System.Data.OleDb off Windows (see OleDbConnection.cs): rows read
-// from SQLite as Jet gives them. Integers come as Int32, date columns as DateTime
-// (kept as OLE Automation dates), bit columns as Boolean.
+// from SQLite as Jet gives them. Integers come as Int32 (SMALLINT as Int16), date
+// columns as DateTime (kept as OLE Automation dates), bit columns as Boolean.
 using System.Collections;
 using System.Data.Common;
 using System.Globalization;
@@ -100,6 +100,7 @@ namespace System.Data.OleDb {
                 return typeof(DateTime);
             if (declared.Contains("BIT") || declared.Contains("BOOL") ||
                 declared.Contains("YESNO")) return typeof(bool);
+            if (declared.Contains("SMALLINT")) return typeof(short);
             if (declared.Contains("INT") || declared.Contains("COUNTER"))
                 return typeof(int);
             Type type = _inner.GetFieldType(ordinal);
@@ -122,6 +123,9 @@ namespace System.Data.OleDb {
             if (type == typeof(int) && value is long number &&
                 number >= int.MinValue && number <= int.MaxValue)
                 return (int)number;
+            if (type == typeof(short) && value is long small &&
+                small >= short.MinValue && small <= short.MaxValue)
+                return (short)small;
             return value;
         }
 

@@ -19,7 +19,8 @@ namespace CorePlus.Sql.Tests {
         private DbHelper Shop() {
             DbHelper db = new OleDbHelper(_file);
             db.ExecuteNonQuery("CREATE TABLE Orders(Id INTEGER PRIMARY KEY, " +
-                "Item VARCHAR(50), Placed DATETIME, Paid BIT, Day INTEGER)");
+                "Item VARCHAR(50), Placed DATETIME, Paid BIT, Day INTEGER, " +
+                "Qty SMALLINT DEFAULT 2)");
             string[] items = { "tea", "jam", "oat" };
             for (var day = 1; day <= items.Length; day++) {
                 string item = items[day - 1];
@@ -73,7 +74,7 @@ namespace CorePlus.Sql.Tests {
                 Assert.Same(db.Connection, new OleDbHelper(db).Connection);
                 Assert.Throws<ArgumentException>(() => new OdbcHelper(db));
 
-                shared.Sql = "SELECT Id, Item, Placed, Paid, Day FROM Orders " +
+                shared.Sql = "SELECT Id, Item, Placed, Paid, Day, Qty FROM Orders " +
                     "WHERE Placed < ? AND Day = ? ORDER BY Id";
                 shared.AddParameter("Placed", new DateTime(2024, 3, 2));
                 shared.AddParameter("Day", (object)DayOfWeek.Monday);
@@ -84,6 +85,7 @@ namespace CorePlus.Sql.Tests {
                 Assert.Equal(new DateTime(2024, 3, 1, 12, 30, 0), shared.GetDateTime("Placed"));
                 Assert.True(shared.GetBool("Paid"));
                 Assert.Equal((int)DayOfWeek.Monday, shared.GetValue<int>("Day"));
+                Assert.Equal((short)2, shared.GetShort("Qty"));
                 Assert.False(shared.Read());
                 Assert.Equal(3, db.ExecuteCount("Orders", "Paid = 1 OR Item = 'jam'"));
                 db.ChangeDatabase(_file + ".2");
