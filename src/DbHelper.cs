@@ -876,6 +876,7 @@ namespace CorePlus.Sql {
         public int TryExecute() {
             var rtn = -1; // Starting return value.
 
+            _executeRequirements();
             using (IDbTransaction t = Command.Transaction =
                 Connection.BeginTransaction()) {
                 try {
@@ -1650,10 +1651,16 @@ namespace CorePlus.Sql {
             // the connection of a CloseConnection reader through it.
             IDbCommand cmd = connection.CreateCommand();
 
-            PrepareCommand(connection, cmd, commandType,
-                commandText, parameter);
+            bool autoCloseConnection = PrepareCommand(connection, cmd,
+                commandType, commandText, parameter);
 
-            return cmd.ExecuteReader(CommandBehavior.CloseConnection);
+            try { return cmd.ExecuteReader(CommandBehavior.CloseConnection); }
+            catch
+            {
+                // No reader owns the connection yet: close what was opened.
+                if (autoCloseConnection) connection.Close();
+                throw;
+            }
         }
 
         /// <summary>
@@ -1786,7 +1793,7 @@ namespace CorePlus.Sql {
 
             return Sql = string.Format("SELECT TOP {3} * FROM " +
                 "(SELECT TOP {7} {1} FROM {0} WHERE {5}{2} NOT IN" +
-                " (SELECT TOP {8} {2} FROM {0}{4}{6}){6})", table, column,
+                " (SELECT TOP {8} {2} FROM {0}{4}{6}){6}) AS T", table, column,
                 primaryKey, pageSize, swhere, string.IsNullOrEmpty(where)
                 ? null : where + " AND ", sorder, pageSize * currentPage,
                 pageSize * (currentPage - 1));

@@ -100,10 +100,10 @@ namespace CorePlus.Sql
         protected override string CreateConnectionString(string dataSource, string userName, string password, string database, int openTimeOut, int connTimeOut)
         {
             string driverName;
-            // The extension test is an exact, case-sensitive string match, so ".DBF" or ".Csv"
-            // fall through to the Oracle driver like any other unknown extension. A path with no
-            // extension throws here, before any connection string is built.
-            switch (Path.GetExtension(dataSource))
+            // The extension test ignores case, so ".DBF" or ".Csv" pick their drivers too. Any
+            // other extension falls through to the Oracle driver. A path with no extension throws
+            // here, before any connection string is built.
+            switch (Path.GetExtension(dataSource).ToLowerInvariant())
             {
                 case "":
                     throw new ArgumentException("数据源不是合法的文件名。无法生成连接字符串。");
@@ -145,10 +145,10 @@ namespace CorePlus.Sql
             {
                 cb.Add("Connection Lifetime", connTimeOut);
             }
-            // Database is always the absolute path of database, resolved against the process's
-            // current directory, for example "data\a.dbf" run from C:\app gives C:\app\data\a.dbf.
-            // A null database makes Path.GetFullPath throw.
-            cb["Database"] = Path.GetFullPath(database);
+            // Database is always the absolute path of the data source file that chose the driver,
+            // resolved against the process's current directory, for example "data\a.dbf" run from
+            // C:\app gives C:\app\data\a.dbf.
+            cb["Database"] = Path.GetFullPath(dataSource);
             return cb.ConnectionString;
         }
         public override IDbDataParameter AddParameter<T>(string name, T value)
@@ -165,9 +165,9 @@ namespace CorePlus.Sql
             }
             if (value is Enum)
             {
-                // Only enums with an int underlying type unbox here. The value is stored as its
-                // number, for example 2 instead of the member name.
-                return this._command.Parameters.AddWithValue(name, (int)value);
+                // The value is stored as its number in the enum's underlying type, for example 2
+                // instead of the member name.
+                return this._command.Parameters.AddWithValue(name, Convert.ChangeType(value, Enum.GetUnderlyingType(value.GetType())));
             }
             return this._command.Parameters.AddWithValue(name, value);
         }
@@ -308,7 +308,15 @@ namespace CorePlus.Sql
                     using (OdbcDataAdapter adapter = new OdbcDataAdapter(command))
                     {
                         DataSet dataset = new DataSet();
-                        adapter.Fill(dataset);
+                        // The parameters are cleared so they can be added to another command.
+                        try
+                        {
+                            adapter.Fill(dataset);
+                        }
+                        finally
+                        {
+                            command.Parameters.Clear();
+                        }
                         return dataset;
                     }
                 }
@@ -323,7 +331,16 @@ namespace CorePlus.Sql
             // With CloseConnection, disposing the returned reader also closes the connection,
             // through the command, which is therefore left undisposed. The caller must dispose
             // the reader or the connection stays open.
-            return command.ExecuteReader(CommandBehavior.CloseConnection);
+            try
+            {
+                return command.ExecuteReader(CommandBehavior.CloseConnection);
+            }
+            catch
+            {
+                // No reader owns the connection yet, so it is closed here.
+                connection.Close();
+                throw;
+            }
         }
         public override DbDataAdapter CreateAdapter()
         {

@@ -165,10 +165,10 @@ namespace CorePlus.Sql
             if (connTimeOut >= 0)
                 connStrBuilder.Add("Connection Lifetime", connTimeOut);
 
-            // The extension match is case-sensitive. "Data.MDB" or "Book.XLSX" matches no case and
-            // leaves the Provider and Extended Properties from the existing connection string, or
-            // none at all.
-            switch (Path.GetExtension(fileName))
+            // The extension match ignores case, so "Data.MDB" or "Book.XLSX" get their provider
+            // too. Any other extension leaves the Provider and Extended Properties from the
+            // existing connection string, or none at all.
+            switch (Path.GetExtension(fileName).ToLowerInvariant())
             {
                 // The .mdb and .xls formats use the Jet 4.0 provider. The .accdb and .xlsx formats
                 // need ACE 12.0, because Jet cannot open them.
@@ -234,10 +234,9 @@ namespace CorePlus.Sql
             // 1899-12-31 at noon becomes 1.5.
             if (value is DateTime)
                 return _command.Parameters.AddWithValue(name, ((DateTime) value).ToOADate());
-            // Enums are sent as their number. The unboxing cast requires an Int32 underlying type;
-            // other underlying types throw InvalidCastException.
+            // Enums are sent as their number, in the enum's underlying type.
             if (value is Enum)
-                return _command.Parameters.AddWithValue(name, (Int32) value);
+                return _command.Parameters.AddWithValue(name, Convert.ChangeType(value, Enum.GetUnderlyingType(value.GetType())));
             return _command.Parameters.AddWithValue(name, value);
         }
 
@@ -462,8 +461,10 @@ namespace CorePlus.Sql
                 {
                     var dataSet = new DataSet();
                     // Fill opens and restores the connection state by itself. Result sets become
-                    // tables named "Table", "Table1", and so on.
-                    adapter.Fill(dataSet);
+                    // tables named "Table", "Table1", and so on. The parameters are cleared so
+                    // they can be added to another command.
+                    try { adapter.Fill(dataSet); }
+                    finally { command.Parameters.Clear(); }
                     return dataSet;
                 }
             }
@@ -490,6 +491,12 @@ namespace CorePlus.Sql
                 // Disposing the command in finally does not close the reader, so the caller must
                 // dispose it.
                 return command.ExecuteReader(CommandBehavior.CloseConnection);
+            }
+            catch
+            {
+                // No reader owns the connection yet, so it is closed here.
+                connection.Close();
+                throw;
             }
             finally { if (command != null) command.Dispose(); }
         }

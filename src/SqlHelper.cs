@@ -160,11 +160,13 @@ namespace CorePlus.Sql
 
             // A null user name selects Windows authentication, and any password passed with it is
             // ignored. A non-null user name switches to SQL Server login with the given password,
-            // which may itself be null.
+            // which may itself be null, and turns off integrated security carried over from the
+            // current ConnectionString.
             if (userName == null)
                 connStrBuilder.IntegratedSecurity = true;
             else
             {
+                connStrBuilder.IntegratedSecurity = false;
                 connStrBuilder.UserID = userName;
                 connStrBuilder.Password = password;
             }
@@ -220,10 +222,9 @@ namespace CorePlus.Sql
             // not send a database NULL.
             if (value == null)
                 return _command.Parameters.AddWithValue(name, DBNull.Value);
-            // Enums are sent as their numeric value. The unboxing cast needs the enum's underlying
-            // type to be Int32; an enum based on byte or long throws InvalidCastException here.
+            // Enums are sent as their numeric value, in the enum's underlying type.
             if (value is Enum)
-                return _command.Parameters.AddWithValue(name, (int) value);
+                return _command.Parameters.AddWithValue(name, Convert.ChangeType(value, Enum.GetUnderlyingType(value.GetType())));
             return _command.Parameters.AddWithValue(name, value);
         }
 
@@ -440,8 +441,9 @@ namespace CorePlus.Sql
                     var dataSet = new DataSet();
                     // Fill opens the connection itself if it is closed and restores its previous
                     // state afterwards. Result sets are added as tables named "Table", "Table1",
-                    // and so on.
-                    adapter.Fill(dataSet);
+                    // and so on. The parameters are cleared so they can be added to another command.
+                    try { adapter.Fill(dataSet); }
+                    finally { command.Parameters.Clear(); }
                     return dataSet;
                 }
             }
@@ -470,6 +472,12 @@ namespace CorePlus.Sql
                 // The caller must close or dispose the reader, or the connection stays open.
                 // Disposing the command in finally does not close the open reader.
                 return command.ExecuteReader(CommandBehavior.CloseConnection);
+            }
+            catch
+            {
+                // No reader owns the connection yet, so it is closed here.
+                connection.Close();
+                throw;
             }
             finally { if (command != null) command.Dispose(); }
         }

@@ -42,6 +42,9 @@ namespace CorePlus.Sql.Tests {
             Assert.Equal(Path.GetFullPath("shop.db"), cb["Database"]);
             Assert.Throws<ArgumentException>(() =>
                 new OdbcHelper("shop", null, null, "shop.db"));
+            cb = new OdbcConnectionStringBuilder(new OdbcHelper("SHOP.DB").ConnectionString);
+            Assert.Equal(("{SQLite3 ODBC Driver}", Path.GetFullPath("SHOP.DB")),
+                (cb.Driver, cb["Database"]));
 
             db.SetConnectionString("a.csv", database: "a.csv",
                 connTimeout: 7, openTimeout: 5);
@@ -217,7 +220,8 @@ namespace CorePlus.Sql.Tests {
         [Fact]
         public void TryExecuteCommitsOrRollsBack() {
             DbHelper db = Shop();
-            db.Open();
+            Assert.Equal(2, Helper().TryExecute("UPDATE Fruit SET Qty = 7"));
+            db.Execute("SELECT Id FROM Fruit");
             Assert.Equal(2, db.TryExecute("UPDATE Fruit SET Qty = 8"));
             Assert.Equal(-1, db.TryExecute(
                 "UPDATE Fruit SET Qty = 9 WHERE Id = 1; UPDATE Nothing SET A = 1"));

@@ -53,6 +53,9 @@ namespace CorePlus.Sql.Tests {
             Assert.Equal(("Microsoft.Jet.OLEDB.4.0", "Excel 8.0;HDR=Yes;IMEX=3", "me", "pw"),
                 (cb.Provider, cb["Extended Properties"], cb["uid"], cb["pwd"]));
             Assert.False(cb.ContainsKey("Jet OLEDB:Database Password"));
+            cb = new OleDbConnectionStringBuilder(new OleDbHelper("A.XLS").ConnectionString);
+            Assert.Equal(("Microsoft.Jet.OLEDB.4.0", "Excel 8.0;HDR=Yes;IMEX=3"),
+                (cb.Provider, cb["Extended Properties"]));
 
             cb = new OleDbConnectionStringBuilder(
                 new OleDbHelper("a.accdb").ConnectionString);

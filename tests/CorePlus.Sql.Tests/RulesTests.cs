@@ -24,10 +24,10 @@ namespace CorePlus.Sql.Tests {
                 db.CreateSelectCommand("T", 5, 1, null, "A", "B=1", "A"));
             Assert.Equal("SELECT TOP 5 * FROM (SELECT TOP 15 A FROM T WHERE " +
                 "B=1 AND Id NOT IN (SELECT TOP 10 Id FROM T WHERE B=1 ORDER BY A)" +
-                " ORDER BY A)", db.CreateSelectCommand("T", 5, 3, "Id", "A",
+                " ORDER BY A) AS T", db.CreateSelectCommand("T", 5, 3, "Id", "A",
                 "B=1", "A"));
             Assert.Equal("SELECT TOP 2 * FROM (SELECT TOP 4 * FROM T WHERE " +
-                "Id NOT IN (SELECT TOP 2 Id FROM T))",
+                "Id NOT IN (SELECT TOP 2 Id FROM T)) AS T",
                 db.CreateSelectCommand("T", 2, 2, "Id"));
             Assert.Equal("INSERT INTO T(A, [B]) VALUES(@A,@B)",
                 db.CreateInsertCommand("T", "A, [B]"));
@@ -71,6 +71,7 @@ namespace CorePlus.Sql.Tests {
 
             db.SetConnectionString("srv", "sa", "pw", "shop", openTimeout: 5);
             cb = new SqlConnectionStringBuilder(db.ConnectionString);
+            Assert.Equal(("sa", false), (cb.UserID, cb.IntegratedSecurity));
             Assert.Equal((5, 0), (cb.ConnectTimeout, cb.LoadBalanceTimeout));
             db.SetConnectionString("srv", "sa", "pw", "shop", connTimeout: 7);
             cb = new SqlConnectionStringBuilder(db.ConnectionString);

@@ -196,7 +196,7 @@ namespace CorePlus.Sql.Tests {
             Shop().Dispose();
             try {
                 DbHelper.DefaultConnectionString = new SqlHelper(_fixture.Server, "sa",
-                    "pw", _database).ConnectionString;
+                    "pw", _database).ConnectionString + ";Max Pool Size=1;Connect Timeout=2";
                 Assert.Equal(1, SqlHelper.ExecuteNonQuery("UPDATE Fruit SET Qty = @q " +
                     "WHERE Id = 2", new SqlParameter("@q", 4)));
                 Assert.Equal((short)4, SqlHelper.ExecuteScalar("SELECT Qty FROM Fruit WHERE Id = 2"));
@@ -204,6 +204,15 @@ namespace CorePlus.Sql.Tests {
                     new SqlParameter[0]).Rows.Count);
                 using (SqlDataReader reader = SqlHelper.ExecuteReader("SELECT Name FROM Fruit"))
                     Assert.True(reader.Read());
+                // A value the declared type refuses fails before any reader owns the
+                // connection; the one connection of the pool must come back all the same.
+                Func<SqlParameter> wrong = () => new SqlParameter("@i", SqlDbType.Int) { Value = "one" };
+                Assert.Throws<FormatException>(() => SqlHelper.ExecuteReader(
+                    "SELECT Name FROM Fruit WHERE Id = @i", wrong()));
+                var connection = new SqlConnection(DbHelper.DefaultConnectionString);
+                Assert.Throws<FormatException>(() => DbHelper.ExecuteReader(connection,
+                    "SELECT Name FROM Fruit WHERE Id = @i", CommandType.Text, wrong()));
+                Assert.Equal(ConnectionState.Closed, connection.State);
                 Assert.Equal(2, SqlHelper.ExecuteDataSet("SELECT 1; SELECT 2",
                     CommandType.Text, "A", "B").Tables.Count);
                 Assert.Single(SqlHelper.ExecuteDataSet("SELECT * FROM Fruit WHERE Id = @i",
