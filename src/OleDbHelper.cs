@@ -4,7 +4,6 @@ using System.Data.Common;
 using System.Data.OleDb;
 using System.Diagnostics;
 using System.IO;
-using System.Runtime.CompilerServices;
 using CorePlus.RunTime;
 using CorePlus.Sql.Properties;
 
@@ -33,10 +32,8 @@ namespace CorePlus.Sql
         /// </summary>
         public override IDataReader DataReader
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return _dataReader; }
 
-            [MethodImpl(MethodImplOptions.NoInlining)]
             protected set { _dataReader = (OleDbDataReader) value; }
         }
 
@@ -45,7 +42,6 @@ namespace CorePlus.Sql
         /// </summary>
         public override IDbConnection Connection
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return _command.Connection; }
         }
 
@@ -54,7 +50,6 @@ namespace CorePlus.Sql
         /// </summary>
         public override IDbCommand Command
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return _command; }
         }
 
@@ -65,7 +60,6 @@ namespace CorePlus.Sql
         /// <summary>
         /// Initializes a new instance of the <see cref="OleDbHelper"/> class.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public OleDbHelper()
         {
             // The command gets its own new, unopened connection. The default string is copied only
@@ -81,7 +75,6 @@ namespace CorePlus.Sql
         /// Initializes a new instance of the <see cref="OleDbHelper"/> class.
         /// </summary>
         /// <param name="connection">The <see cref="OleDbConnection"/> instance associated with this instance.</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public OleDbHelper(OleDbConnection connection)
         {
             Thrower.ThrowArgumentNullExceptionIf(connection, "connection");
@@ -93,7 +86,6 @@ namespace CorePlus.Sql
         /// Initializes a new instance of the <see cref="OleDbHelper"/> class.
         /// </summary>
         /// <param name="command">The <see cref="OleDbCommand"/> instance associated with this instance.</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public OleDbHelper(OleDbCommand command)
         {
             Thrower.ThrowArgumentNullExceptionIf(command, "command");
@@ -108,7 +100,6 @@ namespace CorePlus.Sql
         /// <param name="userName">The user name used to connect.</param>
         /// <param name="password">The password used to connect.</param>
         /// <exception cref="ArgumentNullException">The argument 'dbFilePath' is null (Nothing).</exception>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public OleDbHelper(string dbFilePath, string userName = null, string password = null)
         {
             _command = new OleDbConnection().CreateCommand();
@@ -121,7 +112,6 @@ namespace CorePlus.Sql
         /// Initializes a new instance of the <see cref="OleDbHelper"/> class.
         /// </summary>
         /// <param name="helper">The <see cref="DbHelper"/> instance contains necessary information.</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public OleDbHelper(DbHelper helper)
         {
             Thrower.ThrowArgumentNullExceptionIf(helper, "helper");
@@ -148,7 +138,6 @@ namespace CorePlus.Sql
         /// <param name="connTimeOut">The minimum amount of time (in seconds) for this connection to live in the pool before being destroyed.</param>
         /// <returns>A connection string</returns>
         /// <exception cref="ArgumentNullException">The argument 'fileName' is null (Nothing).</exception>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected override string CreateConnectionString(string fileName, string userName, string password, string database, int openTimeOut, int connTimeOut)
         {
             // The builder starts from the current ConnectionString, so keywords not set below,
@@ -211,7 +200,6 @@ namespace CorePlus.Sql
         /// <summary>
         /// Adds a <see cref="IDbDataParameter"/> instance to the <see cref="IDbCommand"/> instance.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override IDbDataParameter AddParameter<T>(String name, T value)
         {
             // The generic overload does no conversion. A DateTime passed through it reaches the
@@ -222,7 +210,6 @@ namespace CorePlus.Sql
         /// <summary>
         /// Adds a <see cref="IDbDataParameter"/> instance to the <see cref="IDbCommand"/> instance.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override IDbDataParameter AddParameter(String name, Object value)
         {
             // A null value becomes DBNull.Value, because AddWithValue with a plain null does not
@@ -243,7 +230,6 @@ namespace CorePlus.Sql
         /// <summary>
         /// Adds a <see cref="IDbDataParameter"/> instance to the <see cref="IDbCommand"/> instance.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override IDbDataParameter AddParameter(String name, DateTime value)
         {
             // This typed overload applies the same OLE Automation conversion as the object
@@ -254,7 +240,6 @@ namespace CorePlus.Sql
         /// <summary>
         /// Adds a <see cref="IDbDataParameter"/> instance to the <see cref="IDbCommand"/> instance.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override IDbDataParameter AddParameter(String name, Byte[] value)
         {
             if (value == null)
@@ -273,7 +258,6 @@ namespace CorePlus.Sql
         /// <param name="value">The value of the parameter.</param>
         /// <param name="type">One of the <see cref="OleDbType"/> values.</param>
         /// <returns>The <see cref="OleDbParameter"/> instance that created for database access.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public IDbDataParameter AddParameter(String name, Object value, OleDbType type)
         {
             var parameter = _command.Parameters.Add(name, type);
@@ -289,7 +273,6 @@ namespace CorePlus.Sql
         /// <param name="type">One of the <see cref="OleDbType"/> values.</param>
         /// <param name="size">The size of the <paramref name="value"/>.</param>
         /// <returns>The <see cref="OleDbParameter"/> instance that created for database access.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public IDbDataParameter AddParameter(String name, Object value, OleDbType type, Int32 size)
         {
             // Size is set after Value, so the given size governs how much of a string or binary
@@ -307,7 +290,6 @@ namespace CorePlus.Sql
         /// <param name="parameter">An array of values that are used to set the datatype, direction and size of parameters, 
         /// and to provide parameter information.</param>
         /// <returns>The number of rows affected.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static Int32 ExecuteNonQuery(String sql, params OleDbParameter[] parameter)
         {
             // OLE DB binds parameters by position, not by name, so the array order must match the
@@ -324,7 +306,6 @@ namespace CorePlus.Sql
         /// <param name="parameter">An array of values that are used to set the datatype, direction and size of parameters, 
         /// and to provide parameter information.</param>
         /// <returns>The number of rows affected.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static Int32 ExecuteNonQuery(String commandText, CommandType commandType, params OleDbParameter[] parameter)
         {
             Int32 rows = 0;
@@ -353,7 +334,6 @@ namespace CorePlus.Sql
         /// <param name="parameter">An array of values that are used to set the datatype, direction and size of parameters, 
         /// and to provide parameter information.</param>
         /// <returns>The first column of the first row in the result set.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static Object ExecuteScalar(String sql, params OleDbParameter[] parameter)
         {
             var value = ExecuteScalar(sql, CommandType.Text, parameter);
@@ -368,7 +348,6 @@ namespace CorePlus.Sql
         /// <param name="parameter">An array of values that are used to set the datatype, direction and size of parameters, 
         /// and to provide parameter information.</param>
         /// <returns>The first column of the first row in the result set.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static Object ExecuteScalar(String commandText, CommandType commandType, params OleDbParameter[] parameter)
         {
             Object value = null;
@@ -395,7 +374,6 @@ namespace CorePlus.Sql
         /// <param name="parameter">An array of values that are used to set the datatype, direction and size of parameters, 
         /// and to provide parameter information.</param>
         /// <returns>The <see cref="DataTable"/> instance filled with records from the database.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static DataTable ExecuteTable(String sql, OleDbParameter[] parameter)
         {
             DataTable table = ExecuteTable(sql, CommandType.Text, parameter);
@@ -410,7 +388,6 @@ namespace CorePlus.Sql
         /// <param name="parameter">An array of values that are used to set the datatype, direction and size of parameters, 
         /// and to provide parameter information.</param>
         /// <returns>A <see cref="DataTable"/> instance filled with records from the database.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static DataTable ExecuteTable(String commandText, CommandType commandType, params OleDbParameter[] parameter)
         {
             var table = new DataTable();
@@ -427,7 +404,6 @@ namespace CorePlus.Sql
         /// <param name="parameter">An array of values that are used to set the datatype, direction and size of parameters, 
         /// and to provide parameter information.</param>
         /// <returns>A <see cref="OleDbDataReader"/> instance.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static OleDbDataReader ExecuteReader(string sql, params OleDbParameter[] parameter)
         {
             var reader = ExecuteReader(sql, CommandType.Text, parameter);
@@ -437,7 +413,6 @@ namespace CorePlus.Sql
         /// <summary>
         /// Executes the query, and returns the <see cref="DataSet"/> instance that filled with records from the database.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static DataSet ExecuteDataSet(String commandText, CommandType commandType, params String[] tables)
         {
             // The connection is disposed on return, after the DataSet has been filled.
@@ -450,7 +425,6 @@ namespace CorePlus.Sql
         /// </summary>
         /// <param name="commandText">The SQL command to execute.</param>
         /// <param name="commandType">One of the <see cref="CommandType"/> values.</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static DataSet ExecuteDataSet(String commandText, CommandType commandType, params OleDbParameter[] commandParameters)
         {
             using (var connection = new OleDbConnection(DefaultConnectionString))
@@ -479,7 +453,6 @@ namespace CorePlus.Sql
         /// <param name="parameter">An array of values that are used to set the datatype, direction and size of parameters, 
         /// and to provide parameter information.</param>
         /// <returns>A <see cref="OleDbDataReader"/> instance.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static OleDbDataReader ExecuteReader(string commandText, CommandType commandType, params OleDbParameter[] parameter)
         {
             var connection = new OleDbConnection(DefaultConnectionString);
@@ -505,7 +478,6 @@ namespace CorePlus.Sql
         /// Initializes a new instance of a <see cref="DbDataAdapter"/> class.
         /// </summary>
         /// <returns>A <see cref="DbDataAdapter"/> instance that implement for the provider operation.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override DbDataAdapter CreateAdapter()
         {
             // The adapter uses the shared command as its SelectCommand, including any parameters
@@ -519,7 +491,6 @@ namespace CorePlus.Sql
         /// </summary>
         /// <param name="adapter">The <see cref="DbDataAdapter"/> instance associated with this instance.</param>
         /// <returns>A <see cref="DbCommandBuilder"/> instance used for reconcile changes made to a database with the associated <see cref="DataSet"/> instance.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected override DbCommandBuilder CreateCommandBuilder(DbDataAdapter adapter)
         {
             // Square brackets are the quoting style that Access and Excel accept for names with
@@ -528,7 +499,6 @@ namespace CorePlus.Sql
             return builder;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override string CreateDeleteCommand(string table, string where)
         {
             // A WHERE clause is required, so this method never builds a statement that deletes

@@ -4,7 +4,6 @@ using System.Data.Common;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
-using System.Runtime.CompilerServices;
 using CorePlus.RunTime;
 
 namespace CorePlus.Sql
@@ -32,10 +31,8 @@ namespace CorePlus.Sql
         /// </summary>
         public override IDataReader DataReader
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return _dataReader; }
 
-            [MethodImpl(MethodImplOptions.NoInlining)]
             protected set { _dataReader = (SqlDataReader) value; }
         }
 
@@ -44,7 +41,6 @@ namespace CorePlus.Sql
         /// </summary>
         public override IDbConnection Connection
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return _command.Connection; }
         }
 
@@ -53,7 +49,6 @@ namespace CorePlus.Sql
         /// </summary>
         public override IDbCommand Command
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return _command; }
         }
 
@@ -64,7 +59,6 @@ namespace CorePlus.Sql
         /// <summary>
         /// Initializes a new instance of the <see cref="SqlHelper"/> class.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public SqlHelper()
         {
             // The command gets its own new, unopened connection. The default connection string is
@@ -81,7 +75,6 @@ namespace CorePlus.Sql
         /// Initializes a new instance of the <see cref="SqlHelper"/> class.
         /// </summary>
         /// <param name="connection">The <see cref="SqlConnection"/> instance associated with this instance.</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public SqlHelper(SqlConnection connection)
         {
             Thrower.ThrowArgumentNullExceptionIf(connection, "connection");
@@ -95,7 +88,6 @@ namespace CorePlus.Sql
         /// Initializes a new instance of the <see cref="SqlHelper"/> class.
         /// </summary>
         /// <param name="command">The <see cref="SqlCommand"/> instance associated with this instance.</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public SqlHelper(SqlCommand command)
         {
             Thrower.ThrowArgumentNullExceptionIf(command, "command");
@@ -111,7 +103,6 @@ namespace CorePlus.Sql
         /// <param name="password">The password used to connect.</param>
         /// <param name="database">The name of the database.</param>
         /// <exception cref="ArgumentNullException">The argument 'database' is null (Nothing).</exception>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public SqlHelper(string dataSource, string userName = null, string password = null, string database = null)
         {
             // The connection must exist before SetConnectionString runs, because the string it
@@ -125,7 +116,6 @@ namespace CorePlus.Sql
         /// Initializes a new instance of the <see cref="SqlHelper"/> class.
         /// </summary>
         /// <param name="helper">The <see cref="DbHelper"/> instance contains necessary information.</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public SqlHelper(DbHelper helper)
         {
             Thrower.ThrowArgumentNullExceptionIf(helper, "helper");
@@ -150,7 +140,6 @@ namespace CorePlus.Sql
         /// <param name="connTimeOut">The minimum amount of time (in seconds) for this connection to live in the pool before being destroyed.</param>
         /// <returns>A connection string</returns>
         /// <exception cref="ArgumentNullException">The argument 'database' is null (Nothing).</exception>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected override string CreateConnectionString(string dataSource, string userName, string password, string database, int openTimeOut, int connTimeOut)
         {
             // The builder starts from the current ConnectionString, so any keyword this method
@@ -204,7 +193,6 @@ namespace CorePlus.Sql
         /// <summary>
         /// Adds a <see cref="IDbDataParameter"/> instance to the <see cref="IDbCommand"/> instance.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override IDbDataParameter AddParameter<T>(String name, T value)
         {
             // The generic overload passes the value straight through, so a null reference here is
@@ -215,7 +203,6 @@ namespace CorePlus.Sql
         /// <summary>
         /// Adds a <see cref="IDbDataParameter"/> instance to the <see cref="IDbCommand"/> instance.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override IDbDataParameter AddParameter(String name, Object value)
         {
             // A null value is sent as DBNull.Value, because AddWithValue with a plain null does
@@ -231,7 +218,6 @@ namespace CorePlus.Sql
         /// <summary>
         /// Adds a <see cref="IDbDataParameter"/> instance to the <see cref="IDbCommand"/> instance.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override IDbDataParameter AddParameter(String name, Byte[] value)
         {
             // A null array becomes a database NULL with no explicit type or size.
@@ -251,7 +237,6 @@ namespace CorePlus.Sql
         /// <param name="value">The value of the parameter.</param>
         /// <param name="type">One of the <see cref="SqlDbType"/> values.</param>
         /// <returns>The <see cref="SqlParameter"/> instance that created for database access.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public IDbDataParameter AddParameter(String name, Object value, SqlDbType type)
         {
             var parameter = _command.Parameters.Add(name, type);
@@ -267,7 +252,6 @@ namespace CorePlus.Sql
         /// <param name="type">One of the <see cref="SqlDbType"/> values.</param>
         /// <param name="size">The size of the <paramref name="value"/>.</param>
         /// <returns>The <see cref="SqlParameter"/> instance that created for database access.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public IDbDataParameter AddParameter(String name, Object value, SqlDbType type, Int32 size)
         {
             // Size is set after Value, so the caller's size replaces any size the value would
@@ -285,7 +269,6 @@ namespace CorePlus.Sql
         /// <param name="parameter">An array of values that are used to set the datatype, direction and size of parameters, 
         /// and to provide parameter information.</param>
         /// <returns> The number of rows affected.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static Int32 ExecuteNonQuery(String sql, params SqlParameter[] parameter)
         {
             var num = ExecuteNonQuery(sql, CommandType.Text, parameter);
@@ -300,7 +283,6 @@ namespace CorePlus.Sql
         /// <param name="parameter">An array of values that are used to set the datatype, direction and size of parameters, 
         /// and to provide parameter information.</param>
         /// <returns>The number of rows affected.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static Int32 ExecuteNonQuery(String commandText, CommandType commandType, params SqlParameter[] parameter)
         {
             Int32 rows = 0;
@@ -330,7 +312,6 @@ namespace CorePlus.Sql
         /// <param name="parameter">An array of values that are used to set the datatype, direction and size of parameters, 
         /// and to provide parameter information.</param>
         /// <returns>The first column of the first row in the result set.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static Object ExecuteScalar(String sql, params SqlParameter[] parameter)
         {
             Object value = ExecuteScalar(sql, CommandType.Text, parameter);
@@ -345,7 +326,6 @@ namespace CorePlus.Sql
         /// <param name="parameter">An array of values that are used to set the datatype, direction and size of parameters, 
         /// and to provide parameter information.</param>
         /// <returns>The first column of the first row in the result set.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static Object ExecuteScalar(String commandText, CommandType commandType, params SqlParameter[] parameter)
         {
             Object value = null;
@@ -372,7 +352,6 @@ namespace CorePlus.Sql
         /// <param name="parameter">An array of values that are used to set the datatype, direction and size of parameters, 
         /// and to provide parameter information.</param>
         /// <returns>The <see cref="DataTable"/> instance filled with records from the database.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static DataTable ExecuteTable(String sql, SqlParameter[] parameter)
         {
             DataTable table = ExecuteTable(sql, CommandType.Text, parameter);
@@ -387,7 +366,6 @@ namespace CorePlus.Sql
         /// <param name="parameter">An array of values that are used to set the datatype, direction and size of parameters, 
         /// and to provide parameter information.</param>
         /// <returns>A <see cref="DataTable"/> instance filled with records from the database.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static DataTable ExecuteTable(String commandText, CommandType commandType, params SqlParameter[] parameter)
         {
             var table = new DataTable();
@@ -405,7 +383,6 @@ namespace CorePlus.Sql
         /// <param name="parameter">An array of values that are used to set the datatype, direction and size of parameters, 
         /// and to provide parameter information.</param>
         /// <returns>A <see cref="SqlDataReader"/> instance.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static SqlDataReader ExecuteReader(string sql, params SqlParameter[] parameter)
         {
             SqlDataReader reader = ExecuteReader(sql, CommandType.Text, parameter);
@@ -415,7 +392,6 @@ namespace CorePlus.Sql
         /// <summary>
         /// Executes the query, and returns the <see cref="DataSet"/> instance that filled with records from the database.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static DataSet ExecuteDataSet(String commandText, CommandType commandType, params String[] tables)
         {
             // The connection is disposed when the call returns, so the DataSet that comes back is
@@ -429,7 +405,6 @@ namespace CorePlus.Sql
         /// </summary>
         /// <param name="commandText">The SQL command to execute.</param>
         /// <param name="commandType">One of the <see cref="CommandType"/> values.</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static DataSet ExecuteDataSet(String commandText, CommandType commandType, params SqlParameter[] commandParameters)
         {
             using (var connection = new SqlConnection(DefaultConnectionString))
@@ -458,7 +433,6 @@ namespace CorePlus.Sql
         /// <param name="parameter">An array of values that are used to set the datatype, direction and size of parameters, 
         /// and to provide parameter information.</param>
         /// <returns>A <see cref="SqlDataReader"/> instance.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static SqlDataReader ExecuteReader(string commandText, CommandType commandType, params SqlParameter[] parameter)
         {
             // This connection is not disposed here, because on success its ownership passes to the
@@ -486,7 +460,6 @@ namespace CorePlus.Sql
         /// Initializes a new instance of a <see cref="DbDataAdapter"/> class.
         /// </summary>
         /// <returns>A <see cref="DbDataAdapter"/> instance that implement for the provider operation.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override DbDataAdapter CreateAdapter()
         {
             // The adapter uses this helper's shared command as its SelectCommand, so parameters
@@ -500,7 +473,6 @@ namespace CorePlus.Sql
         /// </summary>
         /// <param name="adapter">The <see cref="DbDataAdapter"/> instance associated with this instance.</param>
         /// <returns>A <see cref="DbCommandBuilder"/> instance used for reconcile changes made to a database with the associated <see cref="DataSet"/> instance.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected override DbCommandBuilder CreateCommandBuilder(DbDataAdapter adapter)
         {
             // Bracket quoting lets the generated INSERT, UPDATE and DELETE statements handle table
