@@ -508,7 +508,7 @@ namespace CorePlus.Sql {
         public IDbDataParameter AddParameter<T>(string name, T? value)
             where T : struct =>
             value == null ? AddParameter(name, (object)null)
-                          : AddParameter((string)name, value.Value);
+                          : AddParameter(name, value.Value);
 
         #endregion
 

@@ -17,12 +17,11 @@ namespace CorePlus.Sql
         {
             // Identifiers in the commands the builder generates are wrapped in backticks rather
             // than the driver's default quotes.
-            OdbcCommandBuilder builder = new OdbcCommandBuilder((OdbcDataAdapter)adapter)
+            return new OdbcCommandBuilder((OdbcDataAdapter)adapter)
             {
                 QuotePrefix = "`",
                 QuoteSuffix = "`"
             };
-            return builder;
         }
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private OdbcDataReader _dataReader;

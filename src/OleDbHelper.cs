@@ -294,8 +294,7 @@ namespace CorePlus.Sql
         {
             // OLE DB binds parameters by position, not by name, so the array order must match the
             // order of the placeholders in the SQL text.
-            var rows = ExecuteNonQuery(sql, CommandType.Text, parameter);
-            return rows;
+            return ExecuteNonQuery(sql, CommandType.Text, parameter);
         }
 
         /// <summary>
@@ -336,8 +335,7 @@ namespace CorePlus.Sql
         /// <returns>The first column of the first row in the result set.</returns>
         public static Object ExecuteScalar(String sql, params OleDbParameter[] parameter)
         {
-            var value = ExecuteScalar(sql, CommandType.Text, parameter);
-            return value;
+            return ExecuteScalar(sql, CommandType.Text, parameter);
         }
 
         /// <summary>
@@ -376,8 +374,7 @@ namespace CorePlus.Sql
         /// <returns>The <see cref="DataTable"/> instance filled with records from the database.</returns>
         public static DataTable ExecuteTable(String sql, OleDbParameter[] parameter)
         {
-            DataTable table = ExecuteTable(sql, CommandType.Text, parameter);
-            return table;
+            return ExecuteTable(sql, CommandType.Text, parameter);
         }
 
         /// <summary>
@@ -406,8 +403,7 @@ namespace CorePlus.Sql
         /// <returns>A <see cref="OleDbDataReader"/> instance.</returns>
         public static OleDbDataReader ExecuteReader(string sql, params OleDbParameter[] parameter)
         {
-            var reader = ExecuteReader(sql, CommandType.Text, parameter);
-            return reader;
+            return ExecuteReader(sql, CommandType.Text, parameter);
         }
 
         /// <summary>
@@ -471,7 +467,7 @@ namespace CorePlus.Sql
                 connection.Close();
                 throw;
             }
-            finally { if (command != null) command.Dispose(); }
+            finally { command.Dispose(); }
         }
 
         /// <summary>
@@ -482,8 +478,7 @@ namespace CorePlus.Sql
         {
             // The adapter uses the shared command as its SelectCommand, including any parameters
             // already added.
-            DbDataAdapter adapter = new OleDbDataAdapter(_command);
-            return adapter;
+            return new OleDbDataAdapter(_command);
         }
 
         /// <summary>
@@ -495,8 +490,7 @@ namespace CorePlus.Sql
         {
             // Square brackets are the quoting style that Access and Excel accept for names with
             // spaces, such as a column named "Order Date" or a sheet name like [Sheet1$].
-            DbCommandBuilder builder = new OleDbCommandBuilder((OleDbDataAdapter) adapter) { QuotePrefix = @"[", QuoteSuffix = @"]" };
-            return builder;
+            return new OleDbCommandBuilder((OleDbDataAdapter) adapter) { QuotePrefix = @"[", QuoteSuffix = @"]" };
         }
 
         public override string CreateDeleteCommand(string table, string where)

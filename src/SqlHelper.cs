@@ -160,8 +160,6 @@ namespace CorePlus.Sql
                 connStrBuilder.Password = password;
             }
 
-            connStrBuilder.DataSource = dataSource;
-
             // This check runs after the builder has been filled in, so a null database throws
             // ArgumentNullException only after DataSource and the credentials have been set on a
             // builder that is then discarded.
@@ -271,8 +269,7 @@ namespace CorePlus.Sql
         /// <returns> The number of rows affected.</returns>
         public static Int32 ExecuteNonQuery(String sql, params SqlParameter[] parameter)
         {
-            var num = ExecuteNonQuery(sql, CommandType.Text, parameter);
-            return num;
+            return ExecuteNonQuery(sql, CommandType.Text, parameter);
         }
 
         /// <summary>
@@ -314,8 +311,7 @@ namespace CorePlus.Sql
         /// <returns>The first column of the first row in the result set.</returns>
         public static Object ExecuteScalar(String sql, params SqlParameter[] parameter)
         {
-            Object value = ExecuteScalar(sql, CommandType.Text, parameter);
-            return value;
+            return ExecuteScalar(sql, CommandType.Text, parameter);
         }
 
         /// <summary>
@@ -354,8 +350,7 @@ namespace CorePlus.Sql
         /// <returns>The <see cref="DataTable"/> instance filled with records from the database.</returns>
         public static DataTable ExecuteTable(String sql, SqlParameter[] parameter)
         {
-            DataTable table = ExecuteTable(sql, CommandType.Text, parameter);
-            return table;
+            return ExecuteTable(sql, CommandType.Text, parameter);
         }
 
         /// <summary>
@@ -385,8 +380,7 @@ namespace CorePlus.Sql
         /// <returns>A <see cref="SqlDataReader"/> instance.</returns>
         public static SqlDataReader ExecuteReader(string sql, params SqlParameter[] parameter)
         {
-            SqlDataReader reader = ExecuteReader(sql, CommandType.Text, parameter);
-            return reader;
+            return ExecuteReader(sql, CommandType.Text, parameter);
         }
 
         /// <summary>
@@ -453,7 +447,7 @@ namespace CorePlus.Sql
                 connection.Close();
                 throw;
             }
-            finally { if (command != null) command.Dispose(); }
+            finally { command.Dispose(); }
         }
 
         /// <summary>
@@ -464,8 +458,7 @@ namespace CorePlus.Sql
         {
             // The adapter uses this helper's shared command as its SelectCommand, so parameters
             // already added to the command apply to it.
-            DbDataAdapter adapter = new SqlDataAdapter(_command);
-            return adapter;
+            return new SqlDataAdapter(_command);
         }
 
         /// <summary>
@@ -477,8 +470,7 @@ namespace CorePlus.Sql
         {
             // Bracket quoting lets the generated INSERT, UPDATE and DELETE statements handle table
             // and column names that contain spaces or reserved words.
-            DbCommandBuilder builder = new SqlCommandBuilder((SqlDataAdapter) adapter) { QuotePrefix = @"[", QuoteSuffix = @"]" };
-            return builder;
+            return new SqlCommandBuilder((SqlDataAdapter) adapter) { QuotePrefix = @"[", QuoteSuffix = @"]" };
         }
         #endregion
     }
