@@ -243,7 +243,7 @@ namespace CorePlus.Sql {
         /// The key name associated with the connection string.
         /// </param>
         /// <returns>
-        /// A str instance representing the connection string and whether or
+        /// A string instance representing the connection string and whether or
         /// not it was extracted.
         /// </returns>
         public string LoadConnectionString(string configSectionNodeName) {
@@ -263,7 +263,7 @@ namespace CorePlus.Sql {
         /// association.
         /// </param>
         /// <returns>
-        /// A str instance representing the connection string and whether or
+        /// A string instance representing the connection string and whether or
         /// not it was extracted.
         /// </returns>
         public string LoadConnectionString(int index) {
@@ -1241,11 +1241,11 @@ namespace CorePlus.Sql {
         /// <returns>Column value from the table.</returns>
         public object[] GetArray() {
             var n = DataReader.FieldCount;
-            var w = new object[n];
+            var values = new object[n];
 
             for (var i = n - 1; i >= 0; --i)
-                w[i] = DataReader.GetValue(i);
-            return w;
+                values[i] = DataReader.GetValue(i);
+            return values;
         }
 
         /// <summary>
@@ -1376,9 +1376,9 @@ namespace CorePlus.Sql {
         /// Method to read the schema, quickly fill the provided DataSet
         /// by using the DbDataAdapter.Fill method.
         /// </summary>
-        /// <param name="startRecord">Starting vline point of the data
+        /// <param name="startRecord">Starting row point of the data
         /// extraction.</param>
-        /// <param name="maxRecord">Ending vline point of the data
+        /// <param name="maxRecord">Ending row point of the data
         /// extraction.</param>
         /// <param name="dataTable">Tables to fill or supply the fill with
         /// its structure and data.</param>
@@ -1561,7 +1561,7 @@ namespace CorePlus.Sql {
         /// <param name="parameter ">The list of parameters to add
         /// to the command.</param>
         /// <returns>An object that represents the first cell
-        /// of every vline.</returns>
+        /// of every row.</returns>
         public static object ExecuteScalar(IDbConnection connection,
             string commandText, CommandType commandType,
             params IDataParameter[] parameter) {
@@ -1822,12 +1822,12 @@ namespace CorePlus.Sql {
             rtn.Append(column);
             rtn.Append(") VALUES(");
 
-            var i = false;
+            var notFirst = false;
 
             foreach (string col in column.Split(','))
             {
-                if (i) rtn.Append(',');
-                else i = true;
+                if (notFirst) rtn.Append(',');
+                else notFirst = true;
                 rtn.Append(GetColumnNameParameter(col));
             }
             rtn.Append(")");
@@ -1880,12 +1880,12 @@ namespace CorePlus.Sql {
             rtn.Append(table);
             rtn.Append(" SET ");
 
-            var i = false;
+            var notFirst = false;
 
             foreach (string col in column.Split(','))
             {
-                if (i) rtn.Append(',');
-                else i = true;
+                if (notFirst) rtn.Append(',');
+                else notFirst = true;
                 rtn.Append(col);
                 rtn.Append('=');
                 rtn.Append(GetColumnNameParameter(col));

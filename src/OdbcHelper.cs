@@ -214,7 +214,7 @@ namespace CorePlus.Sql
             {
                 // The connection is closed afterwards only when PrepareCommand returns true.
                 // Otherwise its state is left as PrepareCommand set it.
-                bool flag = DbHelper.PrepareCommand(connection, command, commandType, commandText, parameter);
+                bool needCloseConnection = DbHelper.PrepareCommand(connection, command, commandType, commandText, parameter);
                 try
                 {
                     rows = command.ExecuteNonQuery();
@@ -225,7 +225,7 @@ namespace CorePlus.Sql
                     // collection. An ADO.NET parameter can belong to only one collection at a
                     // time, so this lets the same objects be passed to another call.
                     command.Parameters.Clear();
-                    if (flag)
+                    if (needCloseConnection)
                     {
                         connection.Close();
                     }
@@ -245,7 +245,7 @@ namespace CorePlus.Sql
             OdbcConnection connection = new OdbcConnection(DbHelper.DefaultConnectionString);
             using (OdbcCommand command = connection.CreateCommand())
             {
-                bool usingReader = DbHelper.PrepareCommand(connection, command, commandType, commandText, parameter);
+                bool needCloseConnection = DbHelper.PrepareCommand(connection, command, commandType, commandText, parameter);
                 try
                 {
                     result = command.ExecuteScalar();
@@ -253,7 +253,7 @@ namespace CorePlus.Sql
                 finally
                 {
                     command.Parameters.Clear();
-                    if (usingReader)
+                    if (needCloseConnection)
                     {
                         connection.Close();
                     }
