@@ -161,8 +161,7 @@ namespace CorePlus.Sql {
         /// </summary>
         /// <returns>An instantiated instance of a
         /// <see cref="System.Data.Common.DbDataAdapter"/> type.</returns>
-        public abstract DbDataAdapter CreateAdapter(
-            );
+        public abstract DbDataAdapter CreateAdapter();
 
         /// <summary>
         /// Creates a command builder for the type to build commands from the
@@ -1493,9 +1492,7 @@ namespace CorePlus.Sql {
                     throw new InvalidOperationException(
                         Messages.DbHelperUpdateError, eiop);
                 }
-                throw new ArgumentException(
-                    Messages
-                       .DbHelperDataSource);
+                throw new ArgumentException(Messages.DbHelperDataSource);
             }
         }
 
@@ -1904,9 +1901,8 @@ namespace CorePlus.Sql {
         /// <param name="where">The SQL where statement to utilize.</param>
         /// <returns>Count command string.</returns>
         public string CreateCountCommand(string table, string where = null) =>
-            Sql = "SELECT COUNT(*) " + "FROM " + table +
-                (string.IsNullOrEmpty(where) ? null : " " + "WHERE " +
-                 where);
+            Sql = "SELECT COUNT(*) FROM " + table +
+                (string.IsNullOrEmpty(where) ? null : " WHERE " + where);
 
         /// <summary>
         /// Method to return the parameter name for the specified column.
